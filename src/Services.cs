@@ -51,13 +51,6 @@ public sealed class SettingsService
     }
 }
 
-public enum CloseChoice
-{
-    Cancel,
-    Background,
-    Exit
-}
-
 public static class StartupService
 {
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
