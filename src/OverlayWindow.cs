@@ -344,8 +344,12 @@ public partial class OverlayWindow : Window
         // Re-read each tick so the overlay follows monitors being added, removed or rearranged.
         ResetBounds();
         NativeMethods.GetCursorPos(out var cursor);
-        var mouseX = cursor.X;
-        var mouseY = cursor.Y;
+        // GetCursorPos gives device pixels; the window's transform turns them into the
+        // device-independent units that Left, Top and the cat position use under display scaling.
+        var mouse = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.Transform(new Point(cursor.X, cursor.Y))
+            ?? new Point(cursor.X, cursor.Y);
+        var mouseX = mouse.X;
+        var mouseY = mouse.Y;
 
         _frameCount++;
 

@@ -32,6 +32,13 @@ public sealed class SettingsService
             var json = File.ReadAllText(_settingsPath);
             Settings = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
         }
+        catch (JsonException)
+        {
+            // The next save writes the defaults over the file, so a file that no longer parses is
+            // first kept beside it as settings.json.bak.
+            File.Copy(_settingsPath, _settingsPath + ".bak", overwrite: true);
+            Settings = new AppSettings();
+        }
         catch
         {
             Settings = new AppSettings();
