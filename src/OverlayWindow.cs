@@ -236,14 +236,12 @@ public partial class OverlayWindow : Window
             return false;
         }
 
-        var left = originX;
-        var top = originY;
-        for (var y = top; y < top + 32 && y < height; y++)
+        for (var y = originY; y < originY + 32 && y < height; y++)
         {
-            for (var x = left; x < left + 32 && x < width; x++)
+            for (var x = originX; x < originX + 32 && x < width; x++)
             {
-                var tileX = x - left;
-                var tileY = y - top;
+                var tileX = x - originX;
+                var tileY = y - originY;
                 var index = PixelIndex(x, y);
                 if (pixels[index + 3] < 80)
                 {
@@ -348,13 +346,11 @@ public partial class OverlayWindow : Window
         // device-independent units that Left, Top and the cat position use under display scaling.
         var mouse = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.Transform(new Point(cursor.X, cursor.Y))
             ?? new Point(cursor.X, cursor.Y);
-        var mouseX = mouse.X;
-        var mouseY = mouse.Y;
 
         _frameCount++;
 
-        var diffX = _catX - mouseX;
-        var diffY = _catY - mouseY;
+        var diffX = _catX - mouse.X;
+        var diffY = _catY - mouse.Y;
         var distance = Math.Sqrt((diffX * diffX) + (diffY * diffY));
 
         var settings = _settingsService.Settings;
