@@ -31,7 +31,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         // Release the tray icon before exiting; MainWindowInstance stays null if startup failed
-        // before line 37.
+        // before the main window was created.
         MainWindowInstance?.DisposeTray();
         // Save on exit so any changes made while running are written back.
         SettingsService.Save();
